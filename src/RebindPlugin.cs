@@ -1420,7 +1420,7 @@ namespace PrisaDex.Rebind
             // stops suspend and discover loops.
             if (changing || suspending) return;
             if (change == InputActionChange.ActionEnabled && BlocksInput && subject is InputAction action) Suspend(action);
-            else if (change == InputActionChange.ActionMapEnabled && BlocksInput && subject is InputActionMap map) foreach (var action in map.actions) Suspend(action);
+            else if (change == InputActionChange.ActionMapEnabled && BlocksInput && subject is InputActionMap map) foreach (var mapAction in map.actions) Suspend(mapAction);
             if (change == InputActionChange.BoundControlsChanged || change == InputActionChange.ActionEnabled || change == InputActionChange.ActionMapEnabled) nextDiscover = 0;
         }
         /// <summary>
