@@ -27,7 +27,7 @@ public class ProdigyPlayer : MonoBehaviour, IAgent {
   public string LastAction = "none";
   public bool IsInputBlocked { [MethodImpl(MethodImplOptions.NoInlining)] get => Vitals.IsDead; }
   bool Blocked => IsInputBlocked || InputBlocker.Blocked;
-  public void Act(string action) { if (!Blocked) LastAction = action; }
+  public void Act(string action) { if (!Blocked) LastAction = action + " at frame " + Time.frameCount; }
   private void Update() { if (!Blocked) Position += Movement * (5f * Time.deltaTime); }
 }
 
