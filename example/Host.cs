@@ -98,7 +98,10 @@ public static class Host {
       return "[" + label + "]" + (button.interactable ? "" : " (disabled)");
     }
     var text = g.GetComponent<TMP_Text>();
-    return text != null && text.enabled && text.text.Length > 0 ? text.text : null;
+    if (text != null) return text.enabled && text.text.Length > 0 ? text.text : null;
+    // A narrow bar, such as a selection marker.
+    var bar = g.GetComponent<Image>();
+    return bar != null && bar.enabled && bar.sprite == null && g.transform.childCount == 0 && bar.rectTransform.rect.width < 20 ? "»" : null;
   }
 
   /// <summary>The showing UI as text: the items of one parent on one line, buttons in brackets.</summary>

@@ -56,7 +56,7 @@ public class ProdigyControls {
   static readonly string[] Layout = {
     "CharacterInputs/Fire1 <Mouse>/leftButton <Gamepad>/rightTrigger", "CharacterInputs/Fire2 <Mouse>/rightButton <Gamepad>/leftTrigger",
     "CharacterInputs/Interact <Keyboard>/e <Gamepad>/buttonSouth", "CharacterInputs/Rage <Keyboard>/r <Gamepad>/buttonNorth",
-    "CharacterInputs/CycleWeapon <Keyboard>/tab <Gamepad>/buttonWest", "CharacterInputs/Stationary <Keyboard>/leftShift <Gamepad>/leftStickPress",
+    "CharacterInputs/CycleWeapon <Keyboard>/tab <Gamepad>/buttonWest", "CharacterInputs/Stationary <Keyboard>/leftShift",
     "CharacterInputs/Map <Keyboard>/m <Gamepad>/select", "CharacterInputs/HotbarOne <Keyboard>/1 <Gamepad>/dpad/up",
     "CharacterInputs/HotbarTwo <Keyboard>/2 <Gamepad>/dpad/right", "CharacterInputs/HotbarThree <Keyboard>/3 <Gamepad>/dpad/down",
     "CharacterInputs/HotbarFour <Keyboard>/4 <Gamepad>/dpad/left", "CharacterInputs/ToggleRun <Keyboard>/leftCtrl <Gamepad>/rightStickPress",
