@@ -38,7 +38,7 @@ public class ManualLogSource {
 namespace BepInEx.Bootstrap {
 public static class Chainloader {
   /// <summary>Makes one manager object kept across loads and adds each [BepInPlugin] class found in the assemblies.</summary>
-  public static GameObject Start(params Assembly[] assemblies) {
+  public static void Start(params Assembly[] assemblies) {
     var manager = new GameObject("BepInEx_Manager");
     UnityEngine.Object.DontDestroyOnLoad(manager);
     foreach (var type in assemblies.SelectMany(a => a.GetTypes()).Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null)) {
@@ -46,7 +46,6 @@ public static class Chainloader {
       Console.WriteLine($"[Info   :   BepInEx] Loading [{info.Name} {info.Version}]");
       manager.AddComponent(type);
     }
-    return manager;
   }
 }
 }

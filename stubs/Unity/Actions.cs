@@ -23,7 +23,6 @@ public struct InputBinding {
 public struct InputControlList<T> : IDisposable, IEnumerable<T> where T : InputControl {
   readonly List<T> items;
   internal InputControlList(IEnumerable<T> items) { this.items = items.ToList(); }
-  public int Count => items.Count;
   public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
   IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
   public void Dispose() { }

@@ -262,7 +262,7 @@ public struct Scene {
   internal int handle;
   public bool IsValid() => handle != 0;
 }
-public enum LoadSceneMode { Single, Additive }
+public enum LoadSceneMode { Single }
 public static class SceneManager {
   static int loads = 1;
   public static event Action<Scene, LoadSceneMode> sceneLoaded;

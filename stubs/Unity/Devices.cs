@@ -64,9 +64,8 @@ public class Keyboard : InputDevice {
   internal KeyControl Key(string name) => children.OfType<KeyControl>().First(k => k.name == name);
 }
 public class Pointer : InputDevice {
-  public Vector2Control position { get; }
   public DeltaControl delta { get; }
-  internal Pointer(params string[] layouts) : base(layouts) { position = new Vector2Control("position", this); delta = new DeltaControl("delta", this); }
+  internal Pointer(params string[] layouts) : base(layouts) { new Vector2Control("position", this); delta = new DeltaControl("delta", this); }
 }
 public class Mouse : Pointer {
   public static Mouse current { get; internal set; } = new Mouse();

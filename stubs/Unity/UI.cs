@@ -6,9 +6,9 @@ namespace UnityEngine.EventSystems {
 public class UIBehaviour : MonoBehaviour { }
 public class EventSystem : UIBehaviour {
   public static EventSystem current { get; private set; }
-  public GameObject currentSelectedGameObject { get; private set; }
+  GameObject selected;
   private void OnEnable() => current = this;
-  public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
+  public void SetSelectedGameObject(GameObject value) => selected = value;
 }
 public class PointerEventData {
   public PointerEventData(EventSystem eventSystem) { }
@@ -37,7 +37,7 @@ public class Shadow : UIBehaviour {
 }
 public class Outline : Shadow { }
 public struct ColorBlock { public Color normalColor, highlightedColor, pressedColor; }
-public struct SpriteState { public Sprite highlightedSprite; }
+public struct SpriteState { }
 public class Selectable : UIBehaviour {
   public enum Transition { None, ColorTint, SpriteSwap }
   public bool interactable = true;

@@ -20,6 +20,10 @@ public class ControllerTests : Game {
     Assert.Contains("path=\"&lt;Gamepad&gt;/leftStickPress\"", File.ReadAllText(BindingsFile));
     Run("tap <Gamepad>/buttonWest", "frames 2");
     Assert.StartsWith("»  Attack / interact  [+]", Line("»"));
+    Run("tap <Gamepad>/rightShoulder", "wait 0.3");
+    Assert.Contains("Master volume", Host.Show());
+    Run("tap <Gamepad>/leftShoulder", "frames 15");
+    Assert.Contains("FATE REBIND — CONTROLLER", Host.Show());
     Run("tap <Gamepad>/buttonEast", "wait 0.3");
     Assert.Null(Line("»"));
   }
