@@ -1,4 +1,4 @@
-// Stand-in for Unity's value types and math helpers.
+// Stand-in for Unity's value types, math helpers and UnityEvents.
 using System;
 
 namespace UnityEngine {
