@@ -112,7 +112,6 @@ public class InputBroker : SingletonBehaviour<InputBroker> {
   public enum InputBehavior { Player, Editor }
   public InputBehavior LocalInputBehavior = InputBehavior.Editor;
   public ProdigyControls Inputs;
-  Vector2 move;
   protected override void Awake() {
     base.Awake(); Inputs = new ProdigyControls();
     foreach (var map in Inputs.asset.actionMaps) map.Enable();
@@ -127,8 +126,7 @@ public class InputBroker : SingletonBehaviour<InputBroker> {
     else if (Keyboard.current.anyKey.wasPressedThisFrame || mouse.leftButton.wasPressedThisFrame || mouse.rightButton.wasPressedThisFrame || mouse.scroll.ReadValue().sqrMagnitude > 0)
       LocalInputBehavior = InputBehavior.Editor;
     var player = FindObjectOfType<Prodigy.ProdigyPlayer>();
-    move = Inputs.asset.FindAction("Persistent/Move").ReadValue<Vector2>();
-    if (player != null) player.Movement = move;
+    if (player != null) player.Movement = Inputs.asset.FindAction("Persistent/Move").ReadValue<Vector2>();
     foreach (var action in Inputs.asset.actionMaps.Where(m => m.name != "UI").SelectMany(m => m.actions).Where(a => a.type == InputActionType.Button && a.WasPressedThisFrame())) {
       player?.Act(action.name);
       if (action.name == "Menu") PauseUI.Toggle();
@@ -136,7 +134,8 @@ public class InputBroker : SingletonBehaviour<InputBroker> {
     float zoom = CameraZoomInputValue;
     if (zoom != 0) FindObjectOfType<Prodigy.ProdigyCamera>()?.OnCamZoomInput(zoom);
   }
-  public void ResetInputs() => move = Vector2.zero;
-  public void StopMove() { move = Vector2.zero; var player = FindObjectOfType<Prodigy.ProdigyPlayer>(); if (player != null) player.Movement = Vector2.zero; }
+  /// <summary>Clears the held movement handed to the player.</summary>
+  public void ResetInputs() { var player = FindObjectOfType<Prodigy.ProdigyPlayer>(); if (player != null) player.Movement = Vector2.zero; }
+  public void StopMove() => ResetInputs();
 }
 }

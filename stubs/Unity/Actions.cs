@@ -164,7 +164,7 @@ public static class InputActionRebindingExtensions {
     internal void Update() {
       if (canceling != null && InputSystem.FindControls(canceling).OfType<ButtonControl>().Any(b => b.wasPressedThisFrame)) { Cancel(); return; }
       if (match == null) {
-        var found = InputSystem.Devices.SelectMany(d => d.All()).Where(Accepts).ToArray();
+        var found = InputSystem.Controls.Where(Accepts).ToArray();
         match = found.FirstOrDefault(c => c is ButtonControl) ?? found.FirstOrDefault(); matchedAt = Time.unscaledTime;
         if (match == null) { if (timeout > 0 && Time.unscaledTime - startedAt >= timeout) Cancel(); return; }
       }
@@ -185,10 +185,11 @@ public static class InputSystem {
   public static event Action<object, InputActionChange> onActionChange;
   public static event Action onAfterUpdate;
   internal static IEnumerable<InputDevice> Devices => new InputDevice[] { Keyboard.current, Mouse.current, Gamepad.current }.Where(d => d != null);
+  internal static IEnumerable<InputControl> Controls => Devices.SelectMany(d => d.All());
   internal static void Raise(object subject, InputActionChange change) => onActionChange?.Invoke(subject, change);
   public static List<InputAction> ListEnabledActions() => new List<InputAction>(Enabled);
   public static InputControlList<InputControl> FindControls(string path) =>
-    new InputControlList<InputControl>(Devices.SelectMany(d => d.All()).Where(c => c.Matches(path, false)));
+    new InputControlList<InputControl>(Controls.Where(c => c.Matches(path, false)));
 
   /// <summary>Host: sets a control (a button 1 or 0, an axis, or a stick's or the wheel's x and y) at the next update.</summary>
   public static void Set(string path, float x, float y = 0) => queued.Add(() => {
@@ -200,7 +201,7 @@ public static class InputSystem {
   public static void SetGamepad(bool connected) => queued.Add(() => Gamepad.current = connected ? Gamepad.current ?? new Gamepad() : null);
 
   internal static void Update() {
-    foreach (var axis in Devices.SelectMany(d => d.All()).OfType<AxisControl>()) { axis.previous = axis.value; if (axis.resets) axis.value = 0; }
+    foreach (var axis in Controls.OfType<AxisControl>()) { axis.previous = axis.value; if (axis.resets) axis.value = 0; }
     var changes = queued.ToArray(); queued.Clear();
     foreach (var change in changes) change();
     foreach (var operation in Operations.ToArray()) operation.Update();
@@ -209,7 +210,7 @@ public static class InputSystem {
   internal static void Reset() {
     foreach (var action in Enabled.ToArray()) action.Switch(false);
     Operations.Clear(); queued.Clear(); Gamepad.current = null;
-    foreach (var axis in Devices.SelectMany(d => d.All()).OfType<AxisControl>()) axis.value = axis.previous = 0;
+    foreach (var axis in Controls.OfType<AxisControl>()) axis.value = axis.previous = 0;
   }
 }
 }
