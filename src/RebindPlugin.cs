@@ -923,6 +923,7 @@ namespace PrisaDex.Rebind
             input.textComponent = searchText; input.textViewport = searchBox; input.lineType = TMP_InputField.LineType.SingleLine;
             var placeholder = Caption(searchBox, "Search actions…", .02f, 0, .98f, 1, 17);
             placeholder.color = new Color(.55f,.5f,.4f); input.placeholder = placeholder;
+            search = "";
             input.onValueChanged.AddListener(value => { search = value; RefreshNativeEditor(true); });
             Caption(editor, "Action", .03f, .79f, .47f, .84f, 16);
             // Column captions are moved 0.20 to the left of the binding columns they head.

@@ -6,7 +6,9 @@ using Xunit;
 namespace PrisaDex.Rebind.Tests {
 public class DriverTests : Game {
   [Fact]
-  public void AfterASceneLoadOneDriverRunsAndThePageStillOpens() {
+  public void AfterASceneLoadOneDriverRunsAndThePageOpensUnfiltered() {
+    OpenPage();
+    Run("type hotbar 1", "frames 2", "tap <Keyboard>/escape", "wait 0.5");
     Run("load", "frames 2", "spawn", "frames 2");
     Assert.Single(Resources.FindObjectsOfTypeAll<RebindRuntimeDriver>());
     OpenPage();
