@@ -1370,8 +1370,8 @@ namespace PrisaDex.Rebind
             // Owned actions use fixed role names so keys survive their bindings being rebuilt; a
             // supplied BindingKey is used only for actions that are not owned.
             string semantic = !entry.Owned ? explicitKey ?? auto
-                : binding.name == "FATE.Rebind.Controller.Primary" ? "controller.primary"
-                : binding.name == "FATE.Rebind.Controller.Secondary" && !EditorInputPolicy.GamepadPath(entry.Action.bindings[0].path)
+                : binding.name == SecondaryBindingPlanner.ControllerPrimaryMarker ? "controller.primary"
+                : binding.name == SecondaryBindingPlanner.ControllerMarker && !EditorInputPolicy.GamepadPath(entry.Action.bindings[0].path)
                     ? "controller.secondary" : index == 0 ? "primary" : "secondary";
             return BindingIdentity.Key(entry.Owner, entry.Id, semantic);
         }
@@ -1384,7 +1384,7 @@ namespace PrisaDex.Rebind
             instance = this; store = new BindingStore(Path.Combine(Paths.ConfigPath, "PrisaDex.Rebind", "bindings.xml"));
             // A load failure leaves the settings file in place and runs with no stored values.
             try { store.Load(); } catch (Exception ex) { status = "Settings could not be loaded; original file preserved. " + ex.Message; Logger.LogError(status); }
-            swapControllerSticks = store.TryGet("settings.controller.swap-sticks", out string swap) && swap == "1";
+            swapControllerSticks = store.TryGet(ControllerBindingRules.SwapKey, out string swap) && swap == "1";
             LoadCameraOptions();
             harmony = new Harmony("prisadex.rebind");
             var ticker = AccessTools.Method(AccessTools.TypeByName("Cleverous.Prodigy.Input.InputBroker"), "ManagedTick");
@@ -1835,10 +1835,10 @@ namespace PrisaDex.Rebind
         private void SetSwapSticks(bool value)
         {
             if (swapControllerSticks == value) return;
-            bool old = swapControllerSticks, had = store.TryGet("settings.controller.swap-sticks", out string text);
+            bool old = swapControllerSticks, had = store.TryGet(ControllerBindingRules.SwapKey, out string text);
             try
             {
-                store.Set("settings.controller.swap-sticks", value ? "1" : "0"); store.Save();
+                store.Set(ControllerBindingRules.SwapKey, value ? "1" : "0"); store.Save();
                 swapControllerSticks = value; ReapplyBindings();
                 status = value ? "Sticks swapped." : "Default sticks restored.";
                 Logger.LogInfo("REBIND_STICK_SWAP " + value);
@@ -1846,7 +1846,7 @@ namespace PrisaDex.Rebind
             catch (Exception e)
             {
                 swapControllerSticks = old;
-                if (had) store.Set("settings.controller.swap-sticks", text); else store.Remove("settings.controller.swap-sticks");
+                if (had) store.Set(ControllerBindingRules.SwapKey, text); else store.Remove(ControllerBindingRules.SwapKey);
                 try { store.Save(); ReapplyBindings(); } catch (Exception ex) { Logger.LogError(ex); }
                 status = "Could not save stick layout: " + e.Message; Logger.LogError(e);
             }

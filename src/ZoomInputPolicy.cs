@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
 using HarmonyLib;
+using UnityEngine;
 
 namespace PrisaDex.Rebind {
 /// <summary>Wheel semantics separated from Vanilla Input System delta↔scroll conversion.</summary>
@@ -53,8 +54,7 @@ internal static class ZoomKeyGate {
       // Only calls whose key argument is pushed as a constant just before are matched.
       if (args.opcode != OpCodes.Ldc_I4 && args.opcode != OpCodes.Ldc_I4_S) continue;
       int key = Convert.ToInt32(args.operand);
-      // 119 is W, 115 is S.
-      if (key != 119 && key != 115) continue;
+      if (key != (int)KeyCode.W && key != (int)KeyCode.S) continue;
       list[i].opcode = OpCodes.Call; list[i].operand = replacement; replaced++;
     }
     // Any count other than two throws, so a changed game method fails loudly instead of being half
