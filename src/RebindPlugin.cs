@@ -1074,15 +1074,6 @@ namespace PrisaDex.Rebind
             }
             return false;
         }
-        private static bool IsOurEditor(Transform transform)
-        {
-            while (transform != null)
-            {
-                if (transform.name == "FATE Rebind Editor") return true;
-                transform = transform.parent;
-            }
-            return false;
-        }
         /// <summary>
         /// Picks native pane images that stay visible under the editor: named frame, border,
         /// corner, ornament or divider sprites, or images covering at least 75% of the width and
@@ -1091,7 +1082,7 @@ namespace PrisaDex.Rebind
         private static bool IsNativeWindowDecoration(Graphic graphic, Transform parent)
         {
             // Interactive images and anything inside the editor are never treated as decoration.
-            if (!(graphic is Image image) || image.sprite == null || IsOurEditor(image.transform) ||
+            if (!(graphic is Image image) || image.sprite == null || IsInsideEditor(image.transform) ||
                 image.GetComponentInParent<Selectable>() != null) return false;
             if (!(parent is RectTransform pane) || pane.rect.width <= 0 || pane.rect.height <= 0) return false;
             // A decorative frame is large or has a themed/framed sprite name. Filled graphics,
@@ -1326,10 +1317,6 @@ namespace PrisaDex.Rebind
                 .ThenBy(s => s.Category, StringComparer.Ordinal).ThenBy(s => s.Label, StringComparer.Ordinal)
                 .ThenBy(s => s.Group, StringComparer.Ordinal).ToArray();
         }
-        /// <summary>
-        /// Splits camelCase, e.g. "CameraZoom" into "Camera Zoom".
-        /// </summary>
-        private static string Pretty(string value) { return System.Text.RegularExpressions.Regex.Replace(value ?? "", "([a-z])([A-Z])", "$1 $2"); }
         /// <summary>
         /// Input stays blocked while the editor is open and for the short release window after it
         /// closes.
