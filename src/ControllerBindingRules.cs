@@ -35,8 +35,8 @@ internal static class ControllerBindingRules {
 
   internal static bool ButtonPath(string path) {
     if (!EditorInputPolicy.GamepadPath(path)) return false;
-    int tag = path.IndexOf('/');
-    string control = path.Substring(tag + 1);
+    int slash = path.IndexOf('/');
+    string control = path.Substring(slash + 1);
     switch (control) {
       case "buttonSouth": case "buttonNorth": case "leftTrigger": case "buttonEast": case "buttonWest": case "dpad/right":
       case "{Submit}": case "{Cancel}": case "leftShoulder": case "rightTrigger": case "rightShoulder":
@@ -52,8 +52,8 @@ internal static class ControllerBindingRules {
   internal static bool StickAxis(string path) => EditorInputPolicy.GamepadPath(path) && StickPath(path, true) != path;
   internal static string StickPath(string path, bool swap) {
     if (!swap || !EditorInputPolicy.GamepadPath(path)) return path;
-    int tag = path.IndexOf('/');
-    string prefix = path.Substring(0, tag + 1), control = path.Substring(tag + 1);
+    int slash = path.IndexOf('/');
+    string prefix = path.Substring(0, slash + 1), control = path.Substring(slash + 1);
     // 10 is the length of "rightStick", so "rightStick/x" becomes "leftStick/x" with the suffix
     // kept.
     if (control == "rightStick" || control.StartsWith("rightStick/", StringComparison.Ordinal))

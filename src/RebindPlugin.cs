@@ -434,10 +434,10 @@ namespace PrisaDex.Rebind
         /// </summary>
         private void RefreshControllerEditor(bool force = false)
         {
-            var target = ControllerSlots(); bool requested = GamepadIcon("<Gamepad>/buttonSouth") != null;
+            var target = ControllerSlots(); bool iconsFound = GamepadIcon("<Gamepad>/buttonSouth") != null;
             // The signature includes icon availability, so the rows are redrawn once the gamepad
             // sprites can be found.
-            var sig = requested + "|" + swapControllerSticks + "|" + invertCameraX + "|" + invertCameraY + "|" + status + "|" + string.Join(";", ProviderToggles().Select(t => t.Id + ":" + t.Value)) + "|" + string.Join(";", ProviderSliders().Select(s => s.Id + ":" + s.Value)) + "|" + captureSlot?.Key + "|" + candidate?.Key + "|" + string.Join(";", target.Select(s => s.Key + ":" + s.Path));
+            var sig = iconsFound + "|" + swapControllerSticks + "|" + invertCameraX + "|" + invertCameraY + "|" + status + "|" + string.Join(";", ProviderToggles().Select(t => t.Id + ":" + t.Value)) + "|" + string.Join(";", ProviderSliders().Select(s => s.Id + ":" + s.Value)) + "|" + captureSlot?.Key + "|" + candidate?.Key + "|" + string.Join(";", target.Select(s => s.Key + ":" + s.Path));
             if (!force && sig == controllerSignature) { UpdateControllerFocus(false); return; }
             controllerSignature = sig;
             var areaScroll = ControllerSurface.Find("Actions").GetComponent<ScrollRect>(); float savedY = areaScroll.content.anchoredPosition.y;
@@ -504,7 +504,7 @@ namespace PrisaDex.Rebind
                 var conflicts = Conflicts(candidate, candidatePath);
                 // Conflicts are recomputed on click, since bindings may have changed since the
                 // dialog was drawn.
-                var swap = Control(dialog, "Swap", .34f, 0, .66f, 1, () => { var row = Conflicts(candidate, candidatePath); if (row.Length == 1) SwapBindings(candidate, row[0], candidatePath, candidate.Path); candidate = null; });
+                var swap = Control(dialog, "Swap", .34f, 0, .66f, 1, () => { var current = Conflicts(candidate, candidatePath); if (current.Length == 1) SwapBindings(candidate, current[0], candidatePath, candidate.Path); candidate = null; });
                 swap.interactable = conflicts.Length == 1 && !conflicts[0].ReadOnly;
                 controllerDialogButtons.Add(swap);
                 controllerDialogButtons.Add(Control(dialog, "Cancel", .68f, 0, 1, 1, () => { CancelCapture(); status = "Previous binding kept."; }));
@@ -542,9 +542,9 @@ namespace PrisaDex.Rebind
             // Rows are laid out downward from the top, so the negated anchored y is the distance
             // from the content top.
             float rowTop = -row.anchoredPosition.y, rowBottom = rowTop + row.rect.height;
-            float loadedY = scroll.content.anchoredPosition.y;
-            if (rowTop < loadedY) loadedY = rowTop; else if (rowBottom > loadedY + scroll.viewport.rect.height) loadedY = rowBottom - scroll.viewport.rect.height;
-            scroll.StopMovement(); scroll.content.anchoredPosition = new Vector2(0, Mathf.Clamp(loadedY, 0, Mathf.Max(0, scroll.content.rect.height - scroll.viewport.rect.height)));
+            float scrollY = scroll.content.anchoredPosition.y;
+            if (rowTop < scrollY) scrollY = rowTop; else if (rowBottom > scrollY + scroll.viewport.rect.height) scrollY = rowBottom - scroll.viewport.rect.height;
+            scroll.StopMovement(); scroll.content.anchoredPosition = new Vector2(0, Mathf.Clamp(scrollY, 0, Mathf.Max(0, scroll.content.rect.height - scroll.viewport.rect.height)));
         }
         /// <summary>
         /// The right stick scrolls the list directly, and the selection moves to the row closest to
@@ -554,10 +554,10 @@ namespace PrisaDex.Rebind
         {
             float amount = EditorInputPolicy.StickScroll(axis, Time.unscaledDeltaTime); if (amount == 0) return;
             var scroll = ControllerSurface.Find("Actions").GetComponent<ScrollRect>(); scroll.StopMovement();
-            float loadedY = Mathf.Clamp(scroll.content.anchoredPosition.y + amount, 0, Mathf.Max(0, scroll.content.rect.height - scroll.viewport.rect.height));
-            scroll.content.anchoredPosition = new Vector2(0, loadedY);
+            float scrollY = Mathf.Clamp(scroll.content.anchoredPosition.y + amount, 0, Mathf.Max(0, scroll.content.rect.height - scroll.viewport.rect.height));
+            scroll.content.anchoredPosition = new Vector2(0, scrollY);
             // Selection is an actual physical row, not an inferred section or neighbouring selector.
-            float viewportCenter = loadedY + scroll.viewport.rect.height * .5f;
+            float viewportCenter = scrollY + scroll.viewport.rect.height * .5f;
             float best = float.MaxValue; int index = controllerIndex;
             for (int i = 0; i < controllerRects.Count; i++)
             {
@@ -717,7 +717,7 @@ namespace PrisaDex.Rebind
         /// <summary>
         /// Builds a 34 px checkbox that reads its state through get and writes changes through set.
         /// </summary>
-        private Toggle ControllerCheckbox(Transform parent, System.Func<bool> get, Action<bool> set, string name, bool idle)
+        private Toggle ControllerCheckbox(Transform parent, Func<bool> get, Action<bool> set, string name, bool idle)
         {
             var box = Box(parent, name, .75f, .5f, .75f, .5f, new Color(.13f,.10f,.075f)); box.sizeDelta = new Vector2(34,34);
             var border = box.gameObject.AddComponent<Outline>(); border.effectColor = Gold; border.effectDistance = new Vector2(1,-1);
@@ -802,7 +802,7 @@ namespace PrisaDex.Rebind
                 : wasEnabled ? new[] { action } : Array.Empty<InputAction>();
             // While changing is set, the disable and enable events below are ignored by
             // ActionChanged.
-            bool saving = changing; changing = true;
+            bool wasChanging = changing; changing = true;
             try
             {
                 // Composite parts cannot be retrofitted into a live action; rebuild the
@@ -817,14 +817,14 @@ namespace PrisaDex.Rebind
                         groups = binding.Groups,
                         processors = binding.Processors,
                         interactions = binding.Interactions,
-                        id = System.Guid.Parse(binding.Id),
+                        id = Guid.Parse(binding.Id),
                         isComposite = binding.Composite,
                         isPartOfComposite = binding.Part
                     };
                     action.AddBinding(input);
                 }
             }
-            finally { foreach (var item in actions) item.Enable(); changing = saving; }
+            finally { foreach (var item in actions) item.Enable(); changing = wasChanging; }
         }
         private static BindingRow OptionRow(string label, EditorOption option, string category) =>
             new BindingRow { Label = label, Option = option, Category = category, Owner = "game", Inputs = Array.Empty<BindingSlot>() };
@@ -930,7 +930,7 @@ namespace PrisaDex.Rebind
             Caption(editor, "Primary", .54f - 0.20f, .79f, .74f - 0.20f, .84f, 16);
             Caption(editor, "Secondary", .80f - 0.20f, .79f, 1.00f - 0.20f, .84f, 16);
             CreateScrollList(editor, "Actions", .02f, .21f, .98f, .79f);
-            var status = Caption(editor, "", .02f, .075f, .98f, .19f, 16); status.name = "Status";
+            Caption(editor, "", .02f, .075f, .98f, .19f, 16).name = "Status";
             // Empty footer; its buttons are rebuilt on each refresh.
             Box(editor, "Footer", .02f, .01f, .98f, .07f);
             BuildControllerSurface(root);
@@ -1006,7 +1006,7 @@ namespace PrisaDex.Rebind
             var sig = search + "|" + wheelZoomEnabled + "|" + status + "|" + captureSlot?.Key + "|" + candidate?.Key + "|" + string.Join(";", ProviderToggles().Select(t => t.Id + ":" + t.Value)) + "|" + string.Join(";", ProviderSliders().Select(s => s.Id + ":" + s.Value)) + "|" + string.Join(";", slots.Select(s => s.Key + ":" + s.Path));
             if (!force && sig == nativeSignature) return;
             nativeSignature = sig;
-            var myStatus = KeyboardSurface.Find("Status").GetComponent<TextMeshProUGUI>(); myStatus.text = status;
+            KeyboardSurface.Find("Status").GetComponent<TextMeshProUGUI>().text = status;
             // While a capture or conflict is pending, every other control is disabled, so only one
             // binding changes at a time.
             bool idle = operation == null && captureAt == 0 && candidate == null;
@@ -1050,20 +1050,20 @@ namespace PrisaDex.Rebind
             }
             rows.sizeDelta = new Vector2(0, Mathf.Max(60, y));
             if (entries.Length == 0) Caption(rows, "No matching bindings. Load a character for gameplay actions.", 0, 0, 1, 1, 17);
-            var myFooter = KeyboardSurface.Find("Footer"); ClearChildren(myFooter);
+            var footer = KeyboardSurface.Find("Footer"); ClearChildren(footer);
             if (candidate != null)
             {
-                Control(myFooter, "Keep both", 0, 0, .25f, 1, () => { Change(candidate, candidatePath); candidate = null; RefreshNativeEditor(true); });
+                Control(footer, "Keep both", 0, 0, .25f, 1, () => { Change(candidate, candidatePath); candidate = null; RefreshNativeEditor(true); });
                 var conflicts = Conflicts(candidate, candidatePath);
                 // Swapping only a single binding is unambiguous.
-                var swap = Control(myFooter, "Swap bindings", .26f, 0, .51f, 1, () => { var row = Conflicts(candidate, candidatePath); if (row.Length == 1) SwapBindings(candidate, row[0], candidatePath, candidate.Path); candidate = null; RefreshNativeEditor(true); });
+                var swap = Control(footer, "Swap bindings", .26f, 0, .51f, 1, () => { var current = Conflicts(candidate, candidatePath); if (current.Length == 1) SwapBindings(candidate, current[0], candidatePath, candidate.Path); candidate = null; RefreshNativeEditor(true); });
                 // Keyboard Swap also needs the conflict to be in the same group as the slot being
                 // changed.
                 swap.interactable = conflicts.Length == 1 && conflicts[0].Group == candidate.Group && !conflicts[0].ReadOnly;
-                Control(myFooter, "Cancel", .52f, 0, .77f, 1, () => { CancelCapture(); status = "Previous binding kept."; RefreshNativeEditor(true); });
+                Control(footer, "Cancel", .52f, 0, .77f, 1, () => { CancelCapture(); status = "Previous binding kept."; RefreshNativeEditor(true); });
             }
             else if (captureSlot != null)
-                Control(myFooter, "Cancel rebinding", 0, 0, .40f, 1, () => { CancelCapture(); status = "Previous binding kept."; RefreshNativeEditor(true); });
+                Control(footer, "Cancel rebinding", 0, 0, .40f, 1, () => { CancelCapture(); status = "Previous binding kept."; RefreshNativeEditor(true); });
         }
         internal static bool IsInsideEditor(Transform t)
         {
@@ -1335,7 +1335,7 @@ namespace PrisaDex.Rebind
             var binding = entry.Action.bindings[index];
             // Mod-provided actions, not game or auto.-owned ones, get a hashed route key, since
             // their binding ids may change between loads.
-            bool commandAsset = entry.Owner != "game" && !entry.Owner.StartsWith("auto.", StringComparison.Ordinal);
+            bool modProvided = entry.Owner != "game" && !entry.Owner.StartsWith("auto.", StringComparison.Ordinal);
             string explicitKey = entry.BindingKey?.Invoke(index);
             // A composite part also records its owning composite.
             string route = binding.name + "|" + binding.path + "|" + binding.groups;
@@ -1352,7 +1352,7 @@ namespace PrisaDex.Rebind
                     duplicateOrdinal++;
             }
             // Other owners use the binding guid, or index:path when the guid is empty.
-            string auto = commandAsset ? BindingIdentity.StableToken(route + "|" + duplicateOrdinal)
+            string auto = modProvided ? BindingIdentity.StableToken(route + "|" + duplicateOrdinal)
                 : binding.id != Guid.Empty ? binding.id.ToString("D") : index + ":" + binding.path;
             // Owned actions use fixed role names so keys survive their bindings being rebuilt; a
             // supplied BindingKey is used only for actions that are not owned.
